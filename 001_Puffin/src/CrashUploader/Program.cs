@@ -135,7 +135,7 @@ namespace CrashUploader
                 contentHeaders.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("text/plain");
                 form.Add(content);
             }
-            await client.PostAsync("https://crashreports.example/api/reports/uploadMiniDump.php", form);
+            await client.PostAsync(AppCommonDefines.CrashReportServer + "/api/reports/uploadMiniDump.php", form);
 
             // The compressed copy is removed once the post has returned.
             File.Delete(gzipPath);

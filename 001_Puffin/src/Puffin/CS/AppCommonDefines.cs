@@ -23,6 +23,13 @@ namespace Puffin.CS
         public const int WM_USER_HEARTBEAT = 0x0400 + 1;  // WM_USER + 1
 
         /// <summary>
+        /// The crash-report service that minidumps and exception reports are posted to. The
+        /// environment variable PUFFIN_CRASH_REPORT_SERVER points it elsewhere, such as a local
+        /// server.
+        /// </summary>
+        public static string CrashReportServer => Environment.GetEnvironmentVariable("PUFFIN_CRASH_REPORT_SERVER") ?? "https://crashreports.example";
+
+        /// <summary>
         /// The folder name follows the assembly title, so renaming the title moves the data folder.
         /// </summary>
         public static string AppDataFolder => Path.Combine(KnownFolders.LocalAppData.Path, GetAppTitle());
