@@ -19,7 +19,6 @@ using ReactNative;
 using ReactNative.Bridge;
 using ReactNative.Common;
 using ReactNative.Modules.Launch;
-using ReactNative.Reflection;
 using ReactNative.Shell;
 using System.Drawing;
 using System.IO;
@@ -498,7 +497,7 @@ namespace Puffin
 			// This blocks on .Result inside the crash handler so the upload finishes before the
 			// process dies. A failed request throws here and is caught by the handler's own
 			// try/catch.
-			var response = httpClient.PostAsync("https://crashreports.example/api/papaya/uploadCSException.php", new LongFormUrlEncodedContent(nameValueCollection)).Result;
+			var response = httpClient.PostAsync(AppCommonDefines.CrashReportServer + "/api/papaya/uploadCSException.php", new LongFormUrlEncodedContent(nameValueCollection)).Result;
 
 			Console.WriteLine(string.Format("Upload Exception: {0}", response.StatusCode));
 			Console.WriteLine(response.Content.ReadAsStringAsync().Result);
