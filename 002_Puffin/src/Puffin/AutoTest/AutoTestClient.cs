@@ -33,7 +33,7 @@ namespace Puffin.AutoTest
 
             if (_client == null || _context == null)
             {
-                _client = new Client(version, (string)config["url"], Convert.ToInt16((string)config["port"]));
+                _client = new Client(version, (string)config["url"], Convert.ToInt32((string)config["port"]));
                 _context = new Context(_client);
                 _rpc = new RPC();
 
@@ -64,6 +64,7 @@ namespace Puffin.AutoTest
             int loadingProgress = (int)config["progress"];
 
             await _context.NotifyLoadingStatus(loading, loadingProgress);
+            _rpc.SetLoadingStatus(loading, loadingProgress);
 
             promise.Resolve(true);
         }

@@ -177,6 +177,12 @@ namespace Puffin.AutoTest
             return wrapSyncResult(result);
         }
 
+        public void SetLoadingStatus(bool loading, int loadingProgress)
+        {
+            m_loading = loading;
+            m_loadingProgress = loadingProgress;
+        }
+
         public Task<RPCResult> GetLoadingStatus(JObject parameters, RPCResult result)
         {
             JObject message = new JObject();
