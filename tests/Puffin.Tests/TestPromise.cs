@@ -12,6 +12,16 @@ namespace Puffin.Tests
     {
         readonly TaskCompletionSource<object> m_completion = new TaskCompletionSource<object>();
 
+        /// <summary>
+        /// What a module method resolves its promise with.
+        /// </summary>
+        public static object AnswerOf(Action<IPromise> call)
+        {
+            var promise = new TestPromise();
+            call(promise);
+            return promise.Result;
+        }
+
         public void Resolve(object value) => m_completion.TrySetResult(value);
 
         public void Reject(Exception exception) => m_completion.TrySetException(exception);
