@@ -34,7 +34,7 @@ namespace Puffin.Tests
         }
 
         [Fact]
-        public void AnswersTheServersRequestsAndReportsLoadingProgress()
+        public async Task AnswersTheServersRequestsAndReportsLoadingProgress()
         {
             var server = new TcpListener(IPAddress.Loopback, 0);
             server.Start();
@@ -44,8 +44,8 @@ namespace Puffin.Tests
             var connected = new TestPromise();
             client.connect(new JObject { ["url"] = "127.0.0.1", ["port"] = port }, connected);
             Task<TcpClient> accepted = server.AcceptTcpClientAsync();
-            Assert.True(accepted.Wait(10000), "the client did not connect");
-            using (TcpClient connection = accepted.Result)
+            Assert.Same(accepted, await Task.WhenAny(accepted, Task.Delay(10000)));
+            using (TcpClient connection = await accepted)
             {
                 NetworkStream stream = connection.GetStream();
                 stream.ReadTimeout = 10000;

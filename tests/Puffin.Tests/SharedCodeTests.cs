@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Puffin.CS;
 using PuffinPackage.Common;
@@ -12,7 +13,7 @@ namespace Puffin.Tests
     public class LongFormUrlEncodedContentTests
     {
         [Fact]
-        public void EncodesAnExceptionReportAsAFormBody()
+        public async Task EncodesAnExceptionReportAsAFormBody()
         {
             var content = new LongFormUrlEncodedContent(new[]
             {
@@ -22,7 +23,7 @@ namespace Puffin.Tests
                 new KeyValuePair<string, string>("stack", ""),
             });
 
-            Assert.Equal("message=Object+reference+not+set&desc=Cpu%3A+A%26B%3DC%2FD%0A&user=&stack=", content.ReadAsStringAsync().Result);
+            Assert.Equal("message=Object+reference+not+set&desc=Cpu%3A+A%26B%3DC%2FD%0A&user=&stack=", await content.ReadAsStringAsync());
             Assert.Equal("application/x-www-form-urlencoded", content.Headers.ContentType.MediaType);
         }
     }
