@@ -53,6 +53,12 @@ namespace Puffin
                 {
                     ClearValue(WindowChrome.WindowChromeProperty);
                 }
+                // WPF calls the last added hook first, so ours goes back ahead of WindowChrome's.
+                if (PresentationSource.FromVisual(this) is HwndSource source)
+                {
+                    source.RemoveHook(WndProc);
+                    source.AddHook(WndProc);
+                }
             }
         }
 
