@@ -289,7 +289,9 @@ namespace Puffin
             string guid = ((GuidAttribute)Assembly.GetExecutingAssembly()
                 .GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0)).Value.ToString();
 
-            string appInstanceUID = string.Format("Global\\{{{0}}}", guid);
+            // Local\ keeps the mutex to this session, where the window hand-off can reach the
+            // running copy; another user's copy does not stop this one.
+            string appInstanceUID = string.Format("Local\\{{{0}}}", guid);
 
             bool createdNew = true;
             s_instanceMutex = new Mutex(false, appInstanceUID, out createdNew);
@@ -391,7 +393,7 @@ namespace Puffin
                         reactProps["initialURL"] = arguments[i];
                     break;
                 }
-                else if (argument[0] != '-')
+                else if (argument.Length > 0 && argument[0] != '-')
                 {
                     reactProps["initialURL"] = argument;
                 }
@@ -544,7 +546,7 @@ namespace Puffin
         {
             try
             {
-                RegistryKey puffinKey = GetPuffinKey(true);
+                RegistryKey puffinKey = GetPuffinKey(true) ?? Registry.CurrentUser.CreateSubKey(@"Software\ZenraTro\" + AppCommonDefines.GetAppTitle());
                 puffinKey.SetValue(kPuffinRegistryLaunchDebugValue, 1);
             }
             catch (Exception)
@@ -553,7 +555,7 @@ namespace Puffin
 
             try
             {
-                RegistryKey gflagsKey = GetDebugGlobalFlagsKey(true);
+                RegistryKey gflagsKey = GetDebugGlobalFlagsKey(true) ?? Registry.LocalMachine.CreateSubKey(kDebugGlobalFlagsKey);
                 object oFlags = gflagsKey.GetValue(kDebugGlobalFlagsValue);
                 int flags = 0;
                 if (oFlags is string)
@@ -658,6 +660,14 @@ namespace Puffin
                     output = writer.ToString();
                 }
             }
+
+            // release the session, so a later BeginDebugOutput can start another
+            _debugProcess.Dispose();
+            _debugProcess = null;
+            _debugOutputFile.Dispose();
+            _debugReadyEvent.Dispose();
+            _debugStopEvent.Dispose();
+            _debugDoneEvent.Dispose();
 
             return output;
         }

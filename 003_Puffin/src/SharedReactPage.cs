@@ -156,11 +156,14 @@ namespace Puffin
         /// </summary>
         public Task DisposeAsync()
         {
+            // A page that OnCreate never ran for has no root view to detach.
+            if (!_rootView.IsValueCreated)
+                return Task.CompletedTask;
+
             // A new delegate over the same instance method compares equal, so this removes the
             // handler added in OnCreate.
             RootView?.RemoveHandler(Keyboard.KeyDownEvent, new KeyEventHandler(OnAcceleratorKeyActivated));
 
-            // RootView is lazy, so on a page never created this builds a view only to detach it.
             ReactInstanceManager.DetachRootView(RootView);
             return Task.CompletedTask;
         }

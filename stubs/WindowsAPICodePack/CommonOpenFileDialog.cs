@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.WindowsAPICodePack.Dialogs, which no registry serves: the open dialog
 // that GeishaFileUtils.selectFolder shows, over the Windows Forms folder and file dialogs.
+using System;
 using System.Windows.Forms;
 
 namespace Microsoft.WindowsAPICodePack.Dialogs
@@ -11,7 +12,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         Cancel = 2,
     }
 
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : IDisposable
     {
         public string InitialDirectory { get; set; }
 
@@ -43,6 +44,13 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
                 }
             }
             return CommonFileDialogResult.Ok;
+        }
+
+        /// <summary>
+        /// The Windows Forms dialogs are released when ShowDialog returns, so nothing is left.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

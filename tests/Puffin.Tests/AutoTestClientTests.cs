@@ -79,5 +79,44 @@ namespace Puffin.Tests
             }
             server.Stop();
         }
+
+        [Fact]
+        public async Task ConnectsByHostNameAgainAfterAFailedAttempt()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            int port = ((IPEndPoint)server.LocalEndpoint).Port;
+            server.Stop();
+            var client = new AutoTestClient(new ReactContext());
+            var config = new JObject { ["url"] = "localhost", ["port"] = port };
+
+            var refused = new TestPromise();
+            client.connect(config, refused);
+            Assert.IsType<SocketException>(refused.Error);
+
+            server = new TcpListener(IPAddress.Loopback, port);
+            server.Start();
+            var connected = new TestPromise();
+            client.connect(config, connected);
+            Task<TcpClient> accepted = server.AcceptTcpClientAsync();
+            Assert.Same(accepted, await Task.WhenAny(accepted, Task.Delay(10000)));
+            Assert.Equal(true, connected.Result);
+            (await accepted).Close();
+            server.Stop();
+        }
+
+        [Fact]
+        public async Task EndsAReadWhenThePeerClosesPartWayThrough()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var client = new Client("test", "127.0.0.1", ((IPEndPoint)server.LocalEndpoint).Port);
+            await client.ConnectAsync();
+            using (TcpClient connection = await server.AcceptTcpClientAsync())
+                connection.GetStream().Write(new byte[2], 0, 2);
+            Task read = client.ReadAsync(new byte[8], 0, 8);
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));
+            server.Stop();
+        }
     }
 }

@@ -38,7 +38,11 @@ namespace Geisha
       string dataType,
       IPromise promise)
     {
-      promise.Resolve(Clipboard.ContainsData(dataType));
+      // The operation must done in main ui thread.
+      Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+      {
+        promise.Resolve(Clipboard.ContainsData(dataType));
+      }));
     }
 
     [ReactMethod]
@@ -46,15 +50,15 @@ namespace Geisha
       string dataType,
       IPromise promise)
     {
-      if (!Clipboard.ContainsData(dataType))
-      {
-        promise.Resolve(null);
-        return;
-      }
-
       // The operation must done in main ui thread.
       Application.Current.Dispatcher.BeginInvoke(new Action(() =>
       {
+        if (!Clipboard.ContainsData(dataType))
+        {
+          promise.Resolve(null);
+          return;
+        }
+
         promise.Resolve(System.Windows.Clipboard.GetData(dataType));
       }));
     }

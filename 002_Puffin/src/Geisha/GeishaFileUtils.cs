@@ -115,6 +115,7 @@ namespace Geisha
         } else {
           promise.Resolve(null);
         }
+        dialog.Dispose();
       }));
     }
 

@@ -285,9 +285,9 @@ namespace Puffin
 		private bool HasLocalSessionInstance()
 		{
 			string guid = ((GuidAttribute)Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(GuidAttribute), false).GetValue(0)).Value.ToString();
-			// The Global\ prefix makes the mutex visible across all sessions, so any running copy
-			// counts. The lookup of the target window below is limited to the same session.
-			string mutexName = string.Format("Global\\{{{0}}}", guid);
+			// The Local\ prefix keeps the mutex to this session, so only a copy that the window
+			// lookup below can reach counts, and another user's copy does not stop this one.
+			string mutexName = string.Format("Local\\{{{0}}}", guid);
 			bool createdNew = true;
 			try
 			{
@@ -438,7 +438,7 @@ namespace Puffin
 						props["initialURL"] = arguments[i];
 					break;
 				}
-				else if (arg[0] != '-')
+				else if (arg.Length > 0 && arg[0] != '-')
 				{
 					props["initialURL"] = arg;
 				}
@@ -573,9 +573,9 @@ namespace Puffin
 		{
 			try
 			{
-				// Under HKCU a null key, or a key that cannot be written, makes SetValue throw,
-				// and that is swallowed. The HKLM step still runs and decides the return value.
-				var rk = GetPuffinKey(true);
+				// Under HKCU a missing key is created; one that cannot be written makes SetValue
+				// throw, and that is swallowed. The HKLM step still runs and decides the return value.
+				var rk = GetPuffinKey(true) ?? Registry.CurrentUser.CreateSubKey(@"Software\ZenraTro\" + AppCommonDefines.GetAppTitle());
 				rk.SetValue(kPuffinRegistryLaunchDebugValue, 1);
 			}
 			catch(Exception)
@@ -583,7 +583,8 @@ namespace Puffin
 
 			try
 			{
-				var rk = GetDebugGlobalFlagsKey(true);
+				// The key is created when it does not exist yet.
+				var rk = GetDebugGlobalFlagsKey(true) ?? Registry.LocalMachine.CreateSubKey(kDebugGlobalFlagsKey);
 				object value = rk.GetValue(kDebugGlobalFlagsValue);
 				Int32 flags = 0;
 				// GlobalFlag is read and written as a hex string such as "0x00000002". A missing
@@ -697,6 +698,14 @@ namespace Puffin
 					result = writer.ToString();
 				}
 			}
+
+			// The session's handles are released, so a later BeginDebugOutput can start another.
+			_debugProcess.Dispose();
+			_debugProcess = null;
+			_debugOutputFile.Dispose();
+			_debugReadyEvent.Dispose();
+			_debugStopEvent.Dispose();
+			_debugDoneEvent.Dispose();
 
 			return result;
 		}

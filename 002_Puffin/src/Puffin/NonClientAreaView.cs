@@ -15,6 +15,11 @@ namespace Puffin
         /// </summary>
         int m_key = ++s_nextKey;
         int m_hitTestCode = 0;
+        /// <summary>
+        /// The window the area was registered with, kept because Unloaded can come after the view
+        /// has left the tree, when Window.GetWindow finds none.
+        /// </summary>
+        AppWindow m_window = null;
 
         public NonClientAreaView()
         {
@@ -54,12 +59,13 @@ namespace Puffin
 
                 AppWindow w = window as AppWindow;
                 w.SetNonClientHitTestArea(m_key, rcSelf, m_hitTestCode);
+                m_window = w;
             }
         }
 
         void RemoveHitTestArea()
         {
-            Window window = Window.GetWindow(this);
+            Window window = m_window;
             if (window is AppWindow)
             {
                 AppWindow w = window as AppWindow;

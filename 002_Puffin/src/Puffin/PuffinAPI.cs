@@ -235,7 +235,7 @@ namespace Puffin
       static extern void _PuffinViewSetPage(IntPtr view, IntPtr page);
 
       [DllImport("puffin_api.dll", EntryPoint="WebViewGetPage")]
-      static extern void _PuffinViewGetPage(IntPtr view);
+      static extern IntPtr _PuffinViewGetPage(IntPtr view);
 
       [DllImport("puffin_api.dll", EntryPoint="WebGenericAPI", CharSet = CharSet.Unicode)]
       public static extern void WebGenericAPI(
@@ -800,9 +800,9 @@ namespace Puffin
          _PuffinViewSetPage(view, page);
       }
 
-      public static void PuffinViewGetPage(IntPtr view) {
+      public static IntPtr PuffinViewGetPage(IntPtr view) {
          CheckDLL();
-         _PuffinViewGetPage(view);
+         return _PuffinViewGetPage(view);
       }
 
       /// <summary>
@@ -866,7 +866,7 @@ namespace Puffin
             // module was already loaded, it stays mapped.
             hDLL = LoadLibrary("puffin_api.dll");
             if (hDLL == IntPtr.Zero) {
-               debugOut += string.Format("Failed. Error = {0}\n", GetLastError());
+               debugOut += string.Format("Failed. Error = {0}\n", Marshal.GetLastWin32Error());
             }
             else {
                debugOut += "Success.\n"; 
@@ -880,7 +880,7 @@ namespace Puffin
             // the file is present and a dependency is what fails to load.
             hDLL = LoadLibraryEx("puffin_api.dll", IntPtr.Zero, LoadLibraryFlags.DONT_RESOLVE_DLL_REFERENCES);
             if (hDLL == IntPtr.Zero) {
-               debugOut += string.Format("Failed. Error = {0}\n", GetLastError());
+               debugOut += string.Format("Failed. Error = {0}\n", Marshal.GetLastWin32Error());
             }
             else {
                debugOut += "Success.\n";

@@ -80,9 +80,12 @@ namespace Puffin
 
         public Task DisposeAsync()
         {
+            // A page that OnCreate never ran for has no root view to detach.
+            if (!_rootView.IsValueCreated)
+                return Task.CompletedTask;
+
             // Removal works with a new delegate because delegates to the same method on the same
-            // instance compare equal. Touching RootView here creates the view if it was never
-            // created.
+            // instance compare equal.
             RootView?.RemoveHandler(Keyboard.KeyDownEvent, new KeyEventHandler(OnAcceleratorKeyActivated));
             ReactInstanceManager.DetachRootView(RootView);
             return Task.CompletedTask;

@@ -331,11 +331,11 @@ namespace Puffin
                     if (item.ContainsKey("shift")
                         && Convert.ToBoolean(item["shift"]) != shift)
                         continue;
-                    // A filter with pageFocus is skipped when its value equals
-                    // IsKeyboardFocusWithin. So pageFocus true matches only while focus is outside
+                    // A filter with pageFocus is skipped when its value differs from
+                    // IsKeyboardFocusWithin. So pageFocus true matches only while focus is inside
                     // this window.
                     if (item.ContainsKey("pageFocus")
-                        && Convert.ToBoolean(item["pageFocus"]) == m_window.IsKeyboardFocusWithin)
+                        && Convert.ToBoolean(item["pageFocus"]) != m_window.IsKeyboardFocusWithin)
                         continue;
                     // A filter with neither char nor code matches any key that satisfies the
                     // modifier rules.
@@ -389,7 +389,7 @@ namespace Puffin
                         && Convert.ToBoolean(item["shift"]) != shift)
                         continue;
                     if (item.ContainsKey("pageFocus")
-                        && Convert.ToBoolean(item["pageFocus"]) == m_window.IsKeyboardFocusWithin)
+                        && Convert.ToBoolean(item["pageFocus"]) != m_window.IsKeyboardFocusWithin)
                         continue;
                     bool keyMatched = (item.ContainsKey("char") && Convert.ToChar(item["char"]) == (char)keyCode)
                         || (item.ContainsKey("code") && Convert.ToInt32(item["code"]) == keyCode)
@@ -599,9 +599,11 @@ namespace Puffin
             WindowHostEnd?.Invoke(this, new WindowHostEventArgs(null, result));
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                // The closing handler is removed first. Otherwise the Close below would be
-                // cancelled by PopupWindow_Closing and loop back here.
+                // The closing and deactivation handlers are removed first. Otherwise the Close
+                // below would be cancelled by PopupWindow_Closing and loop back here, or the
+                // deactivation it causes would end the popup a second time.
                 m_window.Closing -= PopupWindow_Closing;
+                m_window.Deactivated -= PopupView_Deactivated;
                 Dispose();
                 m_window.Close();
             }));

@@ -738,10 +738,11 @@ namespace Puffin
                 lock (m_lock)
                 {
                     // Uses the caller's id instead of the counter, so a window can reappear under
-                    // an id the script already holds. An id still in the map is rejected.
+                    // an id the script already holds. An id still in the map is rejected, and the
+                    // counter moves past the id so no later window is given it.
                     if (s_windowHostMap.ContainsKey(windowId))
                     {
-                        promise.Reject(new Exception("Window exists"));
+                        promise?.Reject(new Exception("Window exists"));
                         return;
                     }
 
@@ -750,6 +751,7 @@ namespace Puffin
 
                     AttachWindowHostDelegates(window);
                     s_windowHostMap[windowId] = window;
+                    s_lastWindowId = Math.Max(s_lastWindowId, windowId + 1);
 
                     if(promise != null)
                     { 

@@ -25,6 +25,9 @@ namespace PuffinPackage
         static extern bool DeleteObject([In] IntPtr hObject);
 
         [DllImport("gdi32.dll")]
+        static extern bool DeleteDC([In] IntPtr hdc);
+
+        [DllImport("gdi32.dll")]
         static extern IntPtr CreateBitmap(int nWidth, int nHeight, uint cPlanes, uint cBitsPerPel, IntPtr lpvBits);
 
         [DllImport("user32.dll")]
@@ -81,9 +84,9 @@ namespace PuffinPackage
         private static BitmapSource CaptureImplPrintWindow(HwndHost hwndHost)
         {
             var win32Rect = new WindowsAPI.RECT();
-            // The window rectangle is in physical pixels, so no DPI scaling is needed on this
-            // path.
-            WindowsAPI.GetWindowRect(hwndHost.Handle, out win32Rect);
+            // Only the client area is drawn below, so the bitmap takes the client rectangle. It is
+            // in physical pixels, so no DPI scaling is needed on this path.
+            WindowsAPI.GetClientRect(hwndHost.Handle, out win32Rect);
 
             var width = win32Rect.right - win32Rect.left;
             var height = win32Rect.bottom - win32Rect.top;
@@ -113,7 +116,8 @@ namespace PuffinPackage
                 }
             }
 
-            return ConvertToBitmapSource(bitmap);
+            using (bitmap)
+                return ConvertToBitmapSource(bitmap);
         }
 
         private static BitmapSource CaptureImplBitBlt(HwndHost hwndHost)
@@ -127,7 +131,7 @@ namespace PuffinPackage
 
             // The bitmap matches the window DC's format, so BitBlt copies without conversion.
             var hbitmap = CreateCompatibleBitmap(destDC, (int)sizeInPixel.Width, (int)sizeInPixel.Height);
-            SelectObject(memDC, hbitmap);
+            var oldBitmap = SelectObject(memDC, hbitmap);
 
             // This copies what the window DC currently holds, starting at its top-left corner.
             BitBlt(
@@ -151,9 +155,12 @@ namespace PuffinPackage
                 BitmapSizeOptions.FromEmptyOptions()
                 );
 
+            // The bitmap is selected out of the memory DC first, since a selected bitmap cannot
+            // be deleted.
+            SelectObject(memDC, oldBitmap);
             DeleteObject(hbitmap);
-            ReleaseDC(IntPtr.Zero, destDC);
-            ReleaseDC(IntPtr.Zero, memDC);
+            ReleaseDC(hwndHost.Handle, destDC);
+            DeleteDC(memDC);
 
             return result;
         }

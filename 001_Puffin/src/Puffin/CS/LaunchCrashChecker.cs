@@ -2,6 +2,7 @@ using Microsoft.WindowsAPICodePack.Shell;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -128,6 +129,9 @@ namespace Puffin.CS
             });
         }
 
+        // The exit handler and the health check can report on two threads at once, so the check
+        // and the write below run one at a time.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         void DoLaunchCrashActions()
         {
             // Guards against counting twice when both a nonzero exit and a hang are reported for

@@ -21,7 +21,8 @@ namespace Geisha.Views
     private static readonly Style s_menuItemStyle;
     private static EventBus s_eventBus = new EventBus();
 
-    private IDisposable m_eventSubscriber;
+    // One manager serves every view, so each view's subscription is kept under the view.
+    private readonly Dictionary<BorderedCanvas, IDisposable> m_eventSubscribers = new Dictionary<BorderedCanvas, IDisposable>();
 
     class GeishaContextMenuOpenEvent : Event
     {
@@ -165,7 +166,7 @@ namespace Geisha.Views
       var contextMenu = view.ContextMenu;
       contextMenu.Opened += ContextMenu_Opened;
 
-      m_eventSubscriber = s_eventBus.GetEventStream<ContextMenuOpeningEvent>().Subscribe((e) =>
+      m_eventSubscribers[view] = s_eventBus.GetEventStream<ContextMenuOpeningEvent>().Subscribe((e) =>
       {
         if (e.target != contextMenu) {
           contextMenu.IsOpen = false;
@@ -177,9 +178,9 @@ namespace Geisha.Views
       ThemedReactContext reactContext,
       BorderedCanvas view)
     {
-      if (m_eventSubscriber != null) {
-        m_eventSubscriber.Dispose();
-        m_eventSubscriber = null;
+      if (m_eventSubscribers.TryGetValue(view, out IDisposable eventSubscriber)) {
+        eventSubscriber.Dispose();
+        m_eventSubscribers.Remove(view);
       }
 
       if (view.ContextMenu != null) {
@@ -213,7 +214,7 @@ namespace Geisha.Views
         {
           MenuItem newMenuItem = new MenuItem()
           {
-            Name = id,
+            Tag = id,
             Header = label,
             Style = s_menuItemStyle,
           };
@@ -325,7 +326,7 @@ namespace Geisha.Views
       var eventDispatcher = nativeTarget.GetReactContext()
         .GetNativeModule<UIManagerModule>()
         .EventDispatcher;
-      eventDispatcher.DispatchEvent(new GeishaContextMenuItemSelectEvent(nativeTarget.GetTag(), menuItem.Name));
+      eventDispatcher.DispatchEvent(new GeishaContextMenuItemSelectEvent(nativeTarget.GetTag(), (string)menuItem.Tag));
     }
   }
 }

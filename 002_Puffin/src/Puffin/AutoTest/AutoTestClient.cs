@@ -44,8 +44,17 @@ namespace Puffin.AutoTest
                 _context.RegisterRPC("getPuffinDeviceId", _rpc.GetPuffinDeviceIdRPC);
 
                 _context.RegisterRPC("getLoadingStatus", _rpc.GetLoadingStatus);
+            }
 
+            // Outside the block above, so a call after a failed attempt connects again.
+            try
+            {
                 await _client.ConnectAsync();
+            }
+            catch (SocketException e)
+            {
+                promise.Reject(e);
+                return;
             }
 
             promise.Resolve(true);

@@ -20,7 +20,7 @@ namespace Puffin.AutoTest
             m_connectArgs = new SocketAsyncEventArgs();
             m_connectAwaitable = new SocketAwaitable(m_connectArgs);
 
-            m_ipAddress = IPAddress.Parse(host);
+            m_ipAddress = Dns.GetHostAddresses(host)[0];
             m_remoteEP = new IPEndPoint(m_ipAddress, m_port);
         }
 
@@ -60,7 +60,8 @@ namespace Puffin.AutoTest
             {
                 await m_workSocket.ReceiveAsync(m_readAwaitable);
                 bytesRead += m_readArgs.BytesTransferred;
-                if (bytesRead <= 0 || bytesRead == length)
+                // A zero-byte receive means the peer closed, however much was read before.
+                if (m_readArgs.BytesTransferred <= 0 || bytesRead == length)
                 {
                     break;
                 }

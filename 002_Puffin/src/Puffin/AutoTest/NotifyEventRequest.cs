@@ -34,6 +34,8 @@ namespace Puffin.AutoTest
             request["parameters"]["message"] = m_eventMessage;
 
             package.SetMessage(request.ToString(Newtonsoft.Json.Formatting.None, Array.Empty<JsonConverter>()));
+            if (m_data != null)
+                package.SetData(m_data);
 
             return package;
         }

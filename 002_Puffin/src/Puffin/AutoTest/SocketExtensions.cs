@@ -84,6 +84,10 @@ namespace Puffin.AutoTest
                 {
                     case 10037:
                     case 10058:
+                        // No completion event follows, so the error completes the awaitable here
+                        // and GetResult throws it.
+                        awaitable.m_eventArgs.SocketError = e.SocketErrorCode;
+                        awaitable.m_wasCompleted = true;
                         break;
                     default:
                         throw;
