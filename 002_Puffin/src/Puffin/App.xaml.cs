@@ -574,7 +574,8 @@ namespace Puffin
 			try
 			{
 				// Under HKCU a missing key is created; one that cannot be written makes SetValue
-				// throw, and that is swallowed. The HKLM step still runs and decides the return value.
+				// throw, and that is swallowed. The HKLM step still runs and decides the return
+				// value.
 				var rk = GetPuffinKey(true) ?? Registry.CurrentUser.CreateSubKey(@"Software\ZenraTro\" + AppCommonDefines.GetAppTitle());
 				rk.SetValue(kPuffinRegistryLaunchDebugValue, 1);
 			}
