@@ -33,8 +33,8 @@ namespace CrashUploader
             fromDate = getFromDate();
             setCheckDate();
 
-            int uploaderPID = Convert.ToInt32(args[0]);
-            Task launchCheckerTask = new LaunchCrashChecker(appTitle).StartToCheck(uploaderPID);
+            int puffinPID = Convert.ToInt32(args[0]);
+            Task launchCheckerTask = new LaunchCrashChecker(appTitle).StartToCheck(puffinPID);
 
             Task dumpUploaderTask = handleMiniDumps();
 
