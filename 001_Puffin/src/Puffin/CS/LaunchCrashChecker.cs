@@ -116,7 +116,7 @@ namespace Puffin.CS
                     // SMTO_BLOCK with a 30000 ms timeout makes one unresponsive round count as a
                     // hang; a zero result alone is not enough, the last error must also be a
                     // timeout.
-                    IntPtr sendMessageResult = WindowsAPI.SendMessageTimeout(puffinProcess.MainWindowHandle, 0x0401u, UIntPtr.Zero, IntPtr.Zero,
+                    IntPtr sendMessageResult = WindowsAPI.SendMessageTimeout(puffinProcess.MainWindowHandle, AppCommonDefines.WM_USER_HEARTBEAT, UIntPtr.Zero, IntPtr.Zero,
                         WindowsAPI.SendMessageTimeoutFlags.SMTO_BLOCK, 30000, UIntPtr.Zero);
                     if (sendMessageResult == IntPtr.Zero && System.Runtime.InteropServices.Marshal.GetLastWin32Error() == (int)WindowsAPI.ErrorCode.ERROR_TIMEOUT)
                     {
