@@ -524,7 +524,7 @@ namespace Puffin
 			{
 				// The keys are written under HKCU for the process name on every start, so no
 				// elevation is needed.
-				key.SetValue(appName, (UInt32)value, RegistryValueKind.DWord);
+				key.SetValue(appName, value, RegistryValueKind.DWord);
 			}
 		}
 

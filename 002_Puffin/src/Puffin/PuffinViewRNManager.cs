@@ -252,7 +252,7 @@ namespace Puffin
         {
             // Each array element must be a JSON object. The resulting list of key/value maps is
             // passed to the view unchanged.
-            var list = ((JToken)args).ToObject<List<Dictionary<string, object>>>();
+            var list = args.ToObject<List<Dictionary<string, object>>>();
             view.SetMouseEventFilter(list);
 
         }
@@ -263,7 +263,7 @@ namespace Puffin
         [ReactProp("keyEventFilter")]
         public void SetKeyEventFilter(PuffinView view, JArray args)
         {
-            var list = ((JToken)args).ToObject<List<Dictionary<string, object>>>();
+            var list = args.ToObject<List<Dictionary<string, object>>>();
             view.SetKeyEventFilter(list);
         }
 
